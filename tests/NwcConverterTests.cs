@@ -87,10 +87,10 @@ namespace NORDEREN.NwcBatch.Tests
         }
 
         [Fact]
-        public void ProbeEngineStartsAndShutsTheStandInEngine()
+        public void ProbeEngineExitsZeroForAnInstallAndOneForAnotherFolder()
         {
-            Assert.True(NwcConverter.ProbeEngineAt(TestEnvironment.EngineDir));
-            Assert.Equal(TestEnvironment.EngineDir, NwcConverter.SelectedDir);
+            Assert.Equal(0, TestEnvironment.FreshProbe(TestEnvironment.EngineDir));
+            Assert.Equal(1, TestEnvironment.FreshProbe(TestEnvironment.NewDir()));
         }
 
         [Fact]

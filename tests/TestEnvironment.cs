@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
 using NORDEREN.NwcBatch.Services;
@@ -22,6 +23,8 @@ namespace NORDEREN.NwcBatch.Tests
         [ModuleInitializer]
         internal static void Init()
         {
+            NwcConverter.InstallAssemblyResolver();
+            if (Environment.GetEnvironmentVariable("NWC2NWD_NAVISWORKS_DIR") != null) return;   // a child of FreshProbe
             if (Directory.Exists(Root)) Directory.Delete(Root, true);
             string built = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
                 "..", "..", "..", "..", "stubs", "Navisworks", "bin", "Navisworks Manage 2018"));
@@ -30,7 +33,25 @@ namespace NORDEREN.NwcBatch.Tests
                 File.Copy(file, Path.Combine(EngineDir, Path.GetFileName(file)));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "AppData")).FullName);
             Environment.SetEnvironmentVariable("NWC2NWD_NAVISWORKS_DIR", EngineDir);
-            NwcConverter.InstallAssemblyResolver();
+        }
+
+        /// <summary>
+        /// App.OnStartup's --probe-engine mode, which WPF cannot start here: the program runs each probe
+        /// in a new process, where no engine assembly is loaded yet.
+        /// </summary>
+        public static int Main(string[] args)
+        {
+            return NwcConverter.ProbeEngineAt(args[1]) ? 0 : 1;
+        }
+
+        /// <summary>Exit code of the probe mode for dir, run in a child process.</summary>
+        public static int FreshProbe(string dir)
+        {
+            using (var child = Process.Start("dotnet", new[] { "exec", typeof(TestEnvironment).Assembly.Location, "--probe-engine", dir }))
+            {
+                child.WaitForExit();
+                return child.ExitCode;
+            }
         }
 
         public static string NewDir()

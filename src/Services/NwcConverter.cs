@@ -626,7 +626,7 @@ namespace NORDEREN.NwcBatch.Services
         private static void ShutdownEngine()
         {
             // 先断引用，再关自动化引擎。
-            var app = _engine as NavisworksApplication;
+            var app = _engine as IDisposable;
             // Clear the field before disposing, so that even if Dispose throws, the next
             // EnsureEngine sees no engine and builds a fresh one instead of reusing a broken
             // instance.
