@@ -152,7 +152,7 @@ namespace NORDEREN.NwcBatch.Services
                     doc.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n<Config>\r\n" +
                                 "  <UserConfig Name=\"\" Pwd=\"\" Time=\"0\" IsHis=\"0\" Id=\"0\" isadmin=\"0\" Isdmin=\"0\" />\r\n</Config>");
                 }
-                XmlElement node = doc.DocumentElement;
+                XmlElement node = doc.SelectSingleNode("/*/UserConfig") as XmlElement;
                 if (node == null) return;
                 node.SetAttribute("Name", Convert.ToBase64String(Encoding.Default.GetBytes(user)));
                 node.SetAttribute("Pwd", Convert.ToBase64String(Encoding.Default.GetBytes(pwd)));
@@ -170,7 +170,7 @@ namespace NORDEREN.NwcBatch.Services
                 if (!File.Exists(path)) return null;
                 var doc = new XmlDocument();
                 doc.Load(path);
-                XmlElement node = doc.DocumentElement;
+                XmlElement node = doc.SelectSingleNode("/*/UserConfig") as XmlElement;
                 if (node == null) return null;
                 string nb = node.GetAttribute("Name");
                 string pb = node.GetAttribute("Pwd");
