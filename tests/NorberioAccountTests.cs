@@ -11,6 +11,40 @@ namespace NORDEREN.NwcBatch.Tests
     public class NorberioAccountTests
     {
         [Fact]
+        public void AccountLoginPassesTheServerButNotTheLicence()
+        {
+            using (TestEnvironment.StartLoginServer())
+            {
+                LoginResult login = NorberioAccount.Login("demo", "demo123");
+                Assert.True(login.Success);
+                Assert.Equal("演示用户", login.UserName);
+                Assert.Equal("10001", login.UserId);
+
+                AuthResult auth = NorberioAccount.CheckAuth(login.UserId, IniConfig.SoftType);
+                Assert.False(auth.Allowed);
+                Assert.Equal(3, auth.Status);
+                Assert.Equal("该账号没有「格式转换」的授权，请联系客服开通。", auth.Message);
+
+                Assert.Equal("登录失败：账号或密码不正确。", NorberioAccount.Login("demo", "wrong").Message);
+            }
+            LoginResult offline = NorberioAccount.Login("demo", "demo123");
+            Assert.False(offline.Success);
+            Assert.StartsWith("登录失败：连不上账号服务器（", offline.Message);
+        }
+
+        [Fact]
+        public void WeChatLoginFindsTheAccountByItsOpenId()
+        {
+            using (TestEnvironment.StartLoginServer())
+            {
+                LoginResult login = NorberioAccount.LoginByWx("wx-demo-openid");
+                Assert.True(login.Success);
+                Assert.Equal("10001", login.UserId);
+                Assert.False(NorberioAccount.LoginByWx("wx-someone-else").Success);
+            }
+        }
+
+        [Fact]
         public void RemembersTheAccountInTheUserConfigElement()
         {
             if (File.Exists(NorberioAccount.UserCachePath)) File.Delete(NorberioAccount.UserCachePath);

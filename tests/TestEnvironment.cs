@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using NORDEREN.NwcBatch.Services;
 using Xunit;
@@ -20,6 +22,9 @@ namespace NORDEREN.NwcBatch.Tests
 
         public static readonly string EngineDir = Path.Combine(Root, "Navisworks Manage 2018");
 
+        /// <summary>The account server's port, named by the MyProduct.ini beside NwcBatch.exe.</summary>
+        public static int LoginPort;
+
         [ModuleInitializer]
         internal static void Init()
         {
@@ -33,6 +38,19 @@ namespace NORDEREN.NwcBatch.Tests
                 File.Copy(file, Path.Combine(EngineDir, Path.GetFileName(file)));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "AppData")).FullName);
             Environment.SetEnvironmentVariable("NWC2NWD_NAVISWORKS_DIR", EngineDir);
+
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            LoginPort = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "MyProduct.ini"),
+                "[IpAddress]\nBaseURL=127.0.0.1:" + LoginPort + "\n");
+        }
+
+        /// <summary>The account server stand-in on LoginPort, until disposed.</summary>
+        public static HttpListener StartLoginServer()
+        {
+            return LoginServer.Program.Start(LoginPort);
         }
 
         /// <summary>
