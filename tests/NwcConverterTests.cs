@@ -16,7 +16,7 @@ namespace NORDEREN.NwcBatch.Tests
             string inDir = TestEnvironment.NewDir(), outDir = TestEnvironment.NewDir();
             File.WriteAllText(Path.Combine(inDir, "a.nwc"), "model A");
             File.WriteAllText(Path.Combine(inDir, "b.nwc"), "");   // the engine cannot open it
-            File.WriteAllText(Path.Combine(inDir, "c.nwc"), "model C");
+            File.WriteAllText(Path.Combine(inDir, "c, copy.nwc"), "model C");
             File.WriteAllText(Path.Combine(inDir, "d.nwc"), "model D");
             File.WriteAllText(Path.Combine(inDir, "notes.txt"), "not a model");
             File.WriteAllText(Path.Combine(outDir, "d.nwd"), "older");
@@ -32,14 +32,14 @@ namespace NORDEREN.NwcBatch.Tests
             Assert.Equal(new[] { 2, 1, 1 }, new[] { summary.Ok, summary.Skip, summary.Fail });
             Assert.Equal("model A", File.ReadAllText(Path.Combine(outDir, "a.nwd")));
             Assert.False(File.Exists(Path.Combine(outDir, "b.nwd")));
-            Assert.Equal("model C", File.ReadAllText(Path.Combine(outDir, "c.nwd")));
+            Assert.Equal("model C", File.ReadAllText(Path.Combine(outDir, "c, copy.nwd")));
             Assert.Equal("older", File.ReadAllText(Path.Combine(outDir, "d.nwd")));
             string[] lines = File.ReadAllLines(csv, Encoding.UTF8);
             Assert.Equal("序号,文件名,状态,耗时(秒),大小(MB),备注", lines[0]);
             Assert.StartsWith("1,a.nwc,成功,", lines[1]);
             Assert.StartsWith("2,b.nwc,失败,", lines[2]);
             Assert.Contains("b.nwc", lines[2].Substring(10));
-            Assert.StartsWith("3,c.nwc,成功,", lines[3]);
+            Assert.StartsWith("3,\"c, copy.nwc\",成功,", lines[3]);
             Assert.Equal("4,d.nwc,跳过,0.0,0.00,输出目录已有同名 NWD", lines[4]);
         }
 
