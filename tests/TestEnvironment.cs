@@ -29,7 +29,7 @@ namespace NORDEREN.NwcBatch.Tests
         internal static void Init()
         {
             NwcConverter.InstallAssemblyResolver();
-            if (Environment.GetEnvironmentVariable("NWC2NWD_NAVISWORKS_DIR") != null) return;   // a child of FreshProbe
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), "--probe-engine") >= 0) return;   // a child of FreshProbe
             if (Directory.Exists(Root)) Directory.Delete(Root, true);
             string built = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
                 "..", "..", "..", "..", "stubs", "Navisworks", "bin", "Navisworks Manage 2018"));
