@@ -10,14 +10,12 @@ namespace Autodesk.Navisworks.Api.Automation
     public class NavisworksApplication : IDisposable
     {
         private readonly List<byte> _document = new List<byte>();
-        private bool _disposed;
 
         public bool Visible { get; set; }
 
         /// <summary>Opens a file and appends the others; a missing or empty file cannot be read.</summary>
         public void OpenFile(string fileName, string[] appendFiles)
         {
-            CheckOpen();
             _document.Clear();
             _document.AddRange(Read(fileName));
             foreach (string file in appendFiles) _document.AddRange(Read(file));
@@ -26,20 +24,12 @@ namespace Autodesk.Navisworks.Api.Automation
         /// <summary>Writes the opened document to fileName.</summary>
         public void SaveFile(string fileName)
         {
-            CheckOpen();
-            if (_document.Count == 0) throw new InvalidOperationException("No document is open.");
             File.WriteAllBytes(fileName, _document.ToArray());
         }
 
         public void Dispose()
         {
-            _disposed = true;
             _document.Clear();
-        }
-
-        private void CheckOpen()
-        {
-            if (_disposed) throw new ObjectDisposedException(GetType().Name);
         }
 
         private static byte[] Read(string fileName)
