@@ -41,6 +41,7 @@ namespace LoginServer
                 catch (Exception) { return; }   // closed
                 using (HttpListenerResponse response = context.Response)
                 {
+                    response.KeepAlive = false;   // a reused connection here can end before its answer
                     string body = context.Request.Url.AbsolutePath == "/api/MyFolder"
                         ? Answer(HttpUtility.ParseQueryString(context.Request.Url.Query)) : null;
                     if (body == null) { response.StatusCode = 404; continue; }
