@@ -23,6 +23,9 @@ namespace NORDEREN.NwcBatch.Services
         private static string _selected;
         private static string _overrideDir;   // 界面选的版本
         private static object _engine;
+        // 发现时按目录记下的年份：卸载项的取自显示名，装在自定义目录时路径里没有年份
+        private static readonly Dictionary<string, int> _years =
+            new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>界面可选的 Navisworks 版本。</summary>
         public static readonly int[] SupportedYears = { 2018, 2019, 2020 };
@@ -60,7 +63,7 @@ namespace NORDEREN.NwcBatch.Services
             {
                 var dir = SelectedDir;
                 if (dir == null) return "未找到 Navisworks";
-                var y = YearFrom(dir);
+                var y = YearOf(dir);
                 return y > 0 ? "Navisworks " + y : "Navisworks";
             }
         }
@@ -177,6 +180,7 @@ namespace NORDEREN.NwcBatch.Services
                 if (!IsComplete(dir)) return;
                 // 不写日志：只需要在 EnsureDiscovered 里记一条总数
                 ranked.Add(new KeyValuePair<int, string>(rank, dir));
+                if (rank > 0 && rank != int.MaxValue) _years[dir] = rank;
             }
             catch (Exception ex)
             { AppLog.Write("检查候选目录失败 " + dir + "：" + AppLog.Flatten(ex)); }
@@ -203,6 +207,13 @@ namespace NORDEREN.NwcBatch.Services
                 if (int.TryParse(m.Groups[1].Value, out year) && year >= 2000) return year;
             }
             return 0;
+        }
+
+        /// <summary>目录的版本年份：发现时记下的优先，否则看路径。</summary>
+        private static int YearOf(string dir)
+        {
+            int year;
+            return _years.TryGetValue(dir, out year) ? year : YearFrom(dir);
         }
 
         /// <summary>引擎缓存文件路径（与日志同目录）。</summary>
@@ -365,7 +376,7 @@ namespace NORDEREN.NwcBatch.Services
         {
             foreach (var d in Candidates)
             {
-                if (YearFrom(d) == year) return d;
+                if (YearOf(d) == year) return d;
             }
             return null;
         }
