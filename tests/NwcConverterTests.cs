@@ -96,7 +96,7 @@ namespace NORDEREN.NwcBatch.Tests
         [Fact]
         public void ResolveEngineSelectsAnInstallAndPassesOverAStaleCache()
         {
-            string appData = Path.GetDirectoryName(AppLog.Path_);
+            string appData = Path.GetDirectoryName(AppLog.FilePath);
             File.WriteAllText(Path.Combine(appData, "engine.txt"), TestEnvironment.NewDir());
             NwcConverter.SetOverrideDir(null);
 

@@ -10,17 +10,17 @@ namespace NORDEREN.NwcBatch.Services
         private static readonly object Sync = new object();
         private static string _path;
 
-        public static string Path_
+        public static string FilePath
         {
             get
             {
                 if (_path == null)
                 {
-                    string dir = System.IO.Path.Combine(
+                    string dir = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                         "NORBERIOBox", "NwcBatch");
                     Directory.CreateDirectory(dir);
-                    _path = System.IO.Path.Combine(dir, "DalriRia.log");
+                    _path = Path.Combine(dir, "DalriRia.log");
                 }
                 return _path;
             }
@@ -32,7 +32,7 @@ namespace NORDEREN.NwcBatch.Services
             {
                 lock (Sync)
                 {
-                    File.AppendAllText(Path_,
+                    File.AppendAllText(FilePath,
                         DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + message +
                         Environment.NewLine, new UTF8Encoding(false));
                 }

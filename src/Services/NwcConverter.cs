@@ -219,7 +219,7 @@ namespace NORDEREN.NwcBatch.Services
         /// <summary>引擎缓存文件路径（与日志同目录）。</summary>
         private static string EngineCachePath
         {
-            get { return Path.Combine(Path.GetDirectoryName(AppLog.Path_), "engine.txt"); }
+            get { return Path.Combine(Path.GetDirectoryName(AppLog.FilePath), "engine.txt"); }
         }
 
         /// <summary>在本进程里探测一个候选目录：启动→关闭，不抛异常即通过。</summary>
@@ -389,7 +389,7 @@ namespace NORDEREN.NwcBatch.Services
         /// <summary>版本偏好文件路径（与日志同目录）。</summary>
         private static string VersionPrefPath
         {
-            get { return Path.Combine(Path.GetDirectoryName(AppLog.Path_), "version.txt"); }
+            get { return Path.Combine(Path.GetDirectoryName(AppLog.FilePath), "version.txt"); }
         }
 
         /// <summary>上次选的版本年份；读不到或不在 2018–2020 之间时用 2018。</summary>
