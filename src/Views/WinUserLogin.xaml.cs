@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using WpfApp = System.Windows.Application;
 using NORDEREN.NwcBatch.Services;
 
 namespace NORDEREN.NwcBatch.Views
