@@ -6,10 +6,10 @@ using System.Xml;
 
 namespace NORDEREN.NwcBatch.Services
 {
-    /// <summary>登录、取缓存账号。接口行为对齐 reference（按键精灵）：MyFolder 接口返回 中文用户名◇用户id 就是登录成功。</summary>
+    /// <summary>登录、取缓存账号。接口行为对齐按键精灵：MyFolder 接口返回 中文用户名◇用户id 就是登录成功。</summary>
     internal static class NorberioAccount
     {
-        /// <summary>reference 的接口分隔符，字面就是这个菱形。</summary>
+        /// <summary>按键精灵的接口分隔符，字面就是这个菱形。</summary>
         private const char Sep = '◇';
 
         public static string LastError { get; private set; }
@@ -132,7 +132,7 @@ namespace NORDEREN.NwcBatch.Services
         }
 
         /// <summary>
-        /// 存账号密码，格式与 reference（按键精灵）UserConfig.xml 一致：
+        /// 存账号密码，格式与按键精灵的 UserConfig.xml 一致：
         /// &lt;UserConfig Name="Base64(用户名)" Pwd="Base64(密码)" Time="0" IsHis="0" Id="0" isadmin="0" Isdmin="0" /&gt;
         /// </summary>
         public static void SaveUser(string user, string pwd)

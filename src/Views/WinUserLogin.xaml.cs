@@ -9,7 +9,7 @@ using NORDEREN.NwcBatch.Services;
 namespace NORDEREN.NwcBatch.Views
 {
     /// <summary>
-    /// 对齐 reference 的登录窗 WinUserLogin：社区账号密码登录 + 微信扫码登录，登录成功返回 true。
+    /// 对齐按键精灵的登录窗 WinUserLogin：社区账号密码登录 + 微信扫码登录，登录成功返回 true。
     /// 拿到用户 id 后还要校验按键精灵的授权（MyFolder?id&amp;type），没授权就不让用。
     /// </summary>
     public partial class WinUserLogin : Window
